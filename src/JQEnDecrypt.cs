@@ -52,7 +52,7 @@ namespace JQEnDecrypt
         static private void File_JQModifyExtension(string path, string extension)
         {
             System.IO.FileInfo info = new System.IO.FileInfo(path);
-            info.MoveTo(System.IO.Path.ChangeExtension(info.FullName, extension));
+            info.MoveTo(System.IO.Path.ChangeExtension(info.FullName, extension == "" ? null : extension));
         }
 
         public static JQEnDecrypt_t JQEncrypt(string FilePath, byte[] Key, string ReternError)

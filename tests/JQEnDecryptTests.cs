@@ -38,13 +38,13 @@ public class JQEnDecryptTests : System.IDisposable
     [Fact]
     public void DecryptGivesBackTheOriginalBytesUnderTheSameName()
     {
-        string path = WriteFile("notes.txt", Original);
+        string path = WriteFile("noext", Original);
         Assert.Equal(JQEnDecrypt_t.FileOptionOk, JQEncrypt(path, Key, ""));
 
         Assert.Equal(JQEnDecrypt_t.FileOptionOk, JQDecrypt(path, Key, ""));
 
         Assert.Equal(Original, System.IO.File.ReadAllBytes(path));
-        AssertOnlyFile("notes.txt");
+        AssertOnlyFile("noext");
     }
 
     [Fact]
