@@ -66,7 +66,7 @@ namespace JQEnDecrypt
             try
             {
                 ext = System.IO.Path.GetExtension(FilePath);
-                System.IO.FileStream sourFile = new System.IO.FileStream(FilePath, System.IO.FileMode.Open, System.IO.FileAccess.Read);
+                using System.IO.FileStream sourFile = new System.IO.FileStream(FilePath, System.IO.FileMode.Open, System.IO.FileAccess.Read);
                 System.IO.BinaryReader binReader = new System.IO.BinaryReader(sourFile);
                 FileLen = (int)sourFile.Length;
                 if (FileLen < EnStrLen)
@@ -97,13 +97,13 @@ namespace JQEnDecrypt
                 if (FileLen > 0)
                 {
                     //EN.dat 文件已经加密过
-                    if (Filecontentin[FileLen - 4] != 'E')
+                    if (Filecontentin[FileLen - 4] != 'E' || Filecontentin[FileLen - 3] != 'n')
                     {
                         Filecontentout[DataLen - 4] = (byte)'E';
                         if (FileLen > 1)
                         {
-                            //DATA.dat 文件三字节通过
-                            if (Filecontentin[FileLen - 3] != 'n')
+                            //DATA.dat 写入倒数第三字节 n
+                            if (Filecontentout[DataLen - 3] != 'n')
                             {
                                 Filecontentout[DataLen - 3] = (byte)'n';
                                 for (int j = 0; j < FileLen + Key.Length; j++)
@@ -141,7 +141,7 @@ namespace JQEnDecrypt
                 }
                 sourFile.Close();
                 string ShortCutPath = FilePath + "EnTmp.DAT";
-                System.IO.FileStream SaveFile = new System.IO.FileStream(ShortCutPath, System.IO.FileMode.Create);
+                using System.IO.FileStream SaveFile = new System.IO.FileStream(ShortCutPath, System.IO.FileMode.Create);
                 Filecontentout[DataLen - 2] = (byte)(crc_usb >> 8);
                 Filecontentout[DataLen - 1] = (byte)(crc_usb & 0xff);
                 SaveFile.Write(Filecontentout, 0, DataLen);
@@ -152,12 +152,14 @@ namespace JQEnDecrypt
                 switch (retcode)
                 {
                     case JQEnDecrypt_t.FileOptionOk:
-                        string str = System.IO.Path.ChangeExtension(FilePath, "bin");
-                        System.IO.FileStream SaveFile2 = new System.IO.FileStream(str, System.IO.FileMode.Create);
-                        SaveFile2.Write(Filecontentout, 0, DataLen);
-                        SaveFile2.Close();
+                        string str = System.IO.Path.ChangeExtension(FilePath, "EnTmp");
+                        using (System.IO.FileStream SaveFile2 = new System.IO.FileStream(str, System.IO.FileMode.Create))
+                        {
+                            SaveFile2.Write(Filecontentout, 0, DataLen);
+                            SaveFile2.Close();
+                        }
                         string  tempext = System.IO.Path.GetExtension(FilePath);
-                        if (tempext != ".bin")
+                        if (tempext != ".EnTmp")
                         {
                             System.IO.File.Delete(FilePath);
                         }
@@ -202,7 +204,7 @@ namespace JQEnDecrypt
             try
             {
                 ext = System.IO.Path.GetExtension(FilePath);
-                System.IO.FileStream sourFile = new System.IO.FileStream(FilePath, System.IO.FileMode.Open, System.IO.FileAccess.Read);
+                using System.IO.FileStream sourFile = new System.IO.FileStream(FilePath, System.IO.FileMode.Open, System.IO.FileAccess.Read);
                 System.IO.BinaryReader binReader = new System.IO.BinaryReader(sourFile);
                 FileLen = (int)sourFile.Length;
                 if (FileLen < EnStrLen)
@@ -292,12 +294,12 @@ namespace JQEnDecrypt
                     return (JQEnDecrypt_t.FlieErrorCRC);
                 }
 
-                string str = System.IO.Path.ChangeExtension(FilePath, "hex");
-                System.IO.FileStream SaveFile = new System.IO.FileStream(str, System.IO.FileMode.Create);
+                string str = System.IO.Path.ChangeExtension(FilePath, "DeTmp");
+                using System.IO.FileStream SaveFile = new System.IO.FileStream(str, System.IO.FileMode.Create);
                 SaveFile.Write(Filecontentout, 0, DataLen - Key.Length);
                 SaveFile.Close();
                 string tempext = System.IO.Path.GetExtension(FilePath);
-                if (tempext != ".hex")
+                if (tempext != ".DeTmp")
                 {
                     System.IO.File.Delete(FilePath);
                 }

@@ -17,34 +17,45 @@ public class JQEnDecryptTests : System.IDisposable
         return path;
     }
 
-    private void AssertOnlyFile(string name) =>
-        Assert.Equal(new[] { name }, System.Linq.Enumerable.Select(System.IO.Directory.GetFiles(Dir), System.IO.Path.GetFileName));
+    private void AssertOnlyFiles(params string[] names) =>
+        Assert.Equal(System.Linq.Enumerable.Order(names), System.Linq.Enumerable.Order(System.Linq.Enumerable.Select(System.IO.Directory.GetFiles(Dir), System.IO.Path.GetFileName)));
 
-    [Fact]
-    public void EncryptAppendsKeyAndMarkAndScramblesContentUnderTheSameName()
+    // Plain files whose last bytes look like part of the mark ('n' third from the end, 'E' fourth) are encrypted too;
+    // a file of the same stem beside it is left alone.
+    [Theory]
+    [InlineData("hello, world: plain text\n")]
+    [InlineData("the last line\n")]
+    [InlineData("THE END\n")]
+    public void EncryptAppendsKeyAndMarkAndScramblesContentUnderTheSameName(string text)
     {
-        string path = WriteFile("notes.txt", Original);
+        byte[] original = System.Text.Encoding.UTF8.GetBytes(text);
+        string path = WriteFile("notes.txt", original);
+        WriteFile("notes.bin", Original);
 
         Assert.Equal(JQEnDecrypt_t.FileOptionOk, JQEncrypt(path, Key, ""));
 
         byte[] encrypted = System.IO.File.ReadAllBytes(path);
-        Assert.Equal(Original.Length + Key.Length + 4, encrypted.Length);
+        Assert.Equal(original.Length + Key.Length + 4, encrypted.Length);
         Assert.Equal((byte)'E', encrypted[^4]);
         Assert.Equal((byte)'n', encrypted[^3]);
-        Assert.NotEqual(Original, encrypted[..Original.Length]);
-        AssertOnlyFile("notes.txt");
+        Assert.NotEqual(original, encrypted[..original.Length]);
+        Assert.Equal(Original, System.IO.File.ReadAllBytes(System.IO.Path.Combine(Dir, "notes.bin")));
+        AssertOnlyFiles("notes.txt", "notes.bin");
     }
 
     [Fact]
     public void DecryptGivesBackTheOriginalBytesUnderTheSameName()
     {
         string path = WriteFile("noext", Original);
+        byte[] sibling = { 1, 2, 3, 4, 5 };
         Assert.Equal(JQEnDecrypt_t.FileOptionOk, JQEncrypt(path, Key, ""));
+        WriteFile("noext.hex", sibling);
 
         Assert.Equal(JQEnDecrypt_t.FileOptionOk, JQDecrypt(path, Key, ""));
 
         Assert.Equal(Original, System.IO.File.ReadAllBytes(path));
-        AssertOnlyFile("noext");
+        Assert.Equal(sibling, System.IO.File.ReadAllBytes(System.IO.Path.Combine(Dir, "noext.hex")));
+        AssertOnlyFiles("noext", "noext.hex");
     }
 
     [Fact]
