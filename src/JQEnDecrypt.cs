@@ -60,7 +60,6 @@ namespace JQEnDecrypt
             string ext = "";
             int FileLen;
 
-            int FileReadlen;
             int DataLen;
             int EnStrLen = 4;
             try
@@ -74,11 +73,9 @@ namespace JQEnDecrypt
                     sourFile.Close();
                     return (JQEnDecrypt_t.FlieErrorLen);
                 }
-                FileReadlen = FileLen;
-                byte[] Filecontentin = new byte[FileLen];
+                byte[] Filecontentin;
                 DataLen = FileLen + EnStrLen + Key.Length;
                 byte[] Filecontentout = new byte[DataLen];
-                System.Text.StringBuilder sbMessage = new System.Text.StringBuilder();
                 Filecontentin = binReader.ReadBytes(FileLen);
                 //写入文件内容
                 int i = 0;
@@ -158,8 +155,7 @@ namespace JQEnDecrypt
                             SaveFile2.Write(Filecontentout, 0, DataLen);
                             SaveFile2.Close();
                         }
-                        string  tempext = System.IO.Path.GetExtension(FilePath);
-                        if (tempext != ".EnTmp")
+                        if (ext != ".EnTmp")
                         {
                             System.IO.File.Delete(FilePath);
                         }
@@ -198,7 +194,6 @@ namespace JQEnDecrypt
         {
             string ext = "";
             int FileLen;
-            int FileReadlen;
             int DataLen;
             int EnStrLen = 4;
             try
@@ -212,11 +207,9 @@ namespace JQEnDecrypt
                     sourFile.Close();
                     return (JQEnDecrypt_t.FlieErrorLen);
                 }
-                FileReadlen = FileLen;
-                byte[] Filecontentin = new byte[FileLen];
+                byte[] Filecontentin;
                 DataLen = FileLen - EnStrLen;
                 byte[] Filecontentout = new byte[DataLen];
-                System.Text.StringBuilder sbMessage = new System.Text.StringBuilder();
                 Filecontentin = binReader.ReadBytes(FileLen);
 
                 //写入文件内容
@@ -298,13 +291,11 @@ namespace JQEnDecrypt
                 using System.IO.FileStream SaveFile = new System.IO.FileStream(str, System.IO.FileMode.Create);
                 SaveFile.Write(Filecontentout, 0, DataLen - Key.Length);
                 SaveFile.Close();
-                string tempext = System.IO.Path.GetExtension(FilePath);
-                if (tempext != ".DeTmp")
+                if (ext != ".DeTmp")
                 {
                     System.IO.File.Delete(FilePath);
                 }
                 File_JQModifyExtension(str, ext);
-                str = System.IO.Path.ChangeExtension(str, ext);
 
             }
             catch (System.Exception exp)
