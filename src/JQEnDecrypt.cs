@@ -137,20 +137,20 @@ namespace JQEnDecrypt
                     return (JQEnDecrypt_t.FileIsEmpty);
                 }
                 sourFile.Close();
-                string ShortCutPath = FilePath + "EnTmp.DAT";
-                using System.IO.FileStream SaveFile = new System.IO.FileStream(ShortCutPath, System.IO.FileMode.Create);
+                string CheckPath = FilePath + "EnTmp.DAT";
+                using System.IO.FileStream SaveFile = new System.IO.FileStream(CheckPath, System.IO.FileMode.Create);
                 Filecontentout[DataLen - 2] = (byte)(crc_usb >> 8);
                 Filecontentout[DataLen - 1] = (byte)(crc_usb & 0xff);
                 SaveFile.Write(Filecontentout, 0, DataLen);
                 SaveFile.Close();
                 JQEnDecrypt_t retcode;
                 ReternError = "";
-                retcode = JQEnDecrypt.JQDecrypt(ShortCutPath, Key,ReternError );
+                retcode = JQEnDecrypt.JQDecrypt(CheckPath, Key,ReternError );
                 switch (retcode)
                 {
                     case JQEnDecrypt_t.FileOptionOk:
-                        string str = System.IO.Path.ChangeExtension(FilePath, "EnTmp");
-                        using (System.IO.FileStream SaveFile2 = new System.IO.FileStream(str, System.IO.FileMode.Create))
+                        string OutPath = System.IO.Path.ChangeExtension(FilePath, "EnTmp");
+                        using (System.IO.FileStream SaveFile2 = new System.IO.FileStream(OutPath, System.IO.FileMode.Create))
                         {
                             SaveFile2.Write(Filecontentout, 0, DataLen);
                             SaveFile2.Close();
@@ -159,23 +159,23 @@ namespace JQEnDecrypt
                         {
                             System.IO.File.Delete(FilePath);
                         }
-                        System.IO.File.Delete(ShortCutPath);
-                        File_JQModifyExtension(str, ext);
+                        System.IO.File.Delete(CheckPath);
+                        File_JQModifyExtension(OutPath, ext);
                         break;
                     case JQEnDecrypt_t.FlieIsNoEncrypt:
-                        System.IO.File.Delete(ShortCutPath );
+                        System.IO.File.Delete(CheckPath );
                         return (JQEnDecrypt_t.FlieIsNoEncrypt);                       
                     case JQEnDecrypt_t.FileIsEmpty:
-                        System.IO.File.Delete(ShortCutPath);
+                        System.IO.File.Delete(CheckPath);
                         return (JQEnDecrypt_t.FileIsEmpty);
                     case JQEnDecrypt_t.FileOptionError:
-                        System.IO.File.Delete(ShortCutPath);
+                        System.IO.File.Delete(CheckPath);
                         return (JQEnDecrypt_t.FileOptionError);
                     case JQEnDecrypt_t.FlieErrorKey:
-                        System.IO.File.Delete(ShortCutPath);
+                        System.IO.File.Delete(CheckPath);
                         return (JQEnDecrypt_t.FileOptionError);
                     case JQEnDecrypt_t.FlieErrorCRC:
-                        System.IO.File.Delete(ShortCutPath);
+                        System.IO.File.Delete(CheckPath);
                         return (JQEnDecrypt_t.FileOptionError);
                     case JQEnDecrypt_t.FlieErrorLen:
                         break;                    
@@ -287,15 +287,15 @@ namespace JQEnDecrypt
                     return (JQEnDecrypt_t.FlieErrorCRC);
                 }
 
-                string str = System.IO.Path.ChangeExtension(FilePath, "DeTmp");
-                using System.IO.FileStream SaveFile = new System.IO.FileStream(str, System.IO.FileMode.Create);
+                string OutPath = System.IO.Path.ChangeExtension(FilePath, "DeTmp");
+                using System.IO.FileStream SaveFile = new System.IO.FileStream(OutPath, System.IO.FileMode.Create);
                 SaveFile.Write(Filecontentout, 0, DataLen - Key.Length);
                 SaveFile.Close();
                 if (ext != ".DeTmp")
                 {
                     System.IO.File.Delete(FilePath);
                 }
-                File_JQModifyExtension(str, ext);
+                File_JQModifyExtension(OutPath, ext);
 
             }
             catch (System.Exception exp)
