@@ -94,9 +94,9 @@ namespace JQEnDecrypt
                 if (FileLen > 0)
                 {
                     //EN.dat 文件已经加密过
-                    if (Filecontentin[FileLen - 4] != 'E' || Filecontentin[FileLen - 3] != 'n')
+                    if (Filecontentin[FileLen - EnStrLen] != 'E' || Filecontentin[FileLen - 3] != 'n')
                     {
-                        Filecontentout[DataLen - 4] = (byte)'E';
+                        Filecontentout[DataLen - EnStrLen] = (byte)'E';
                         if (FileLen > 1)
                         {
                             //DATA.dat 写入倒数第三字节 n
@@ -220,7 +220,7 @@ namespace JQEnDecrypt
                 if (FileLen > 0)
                 {
                     //EN.dat 文件已经加密过
-                    if (Filecontentin[FileLen - 4] == 'E')
+                    if (Filecontentin[FileLen - EnStrLen] == 'E')
                     {
                         if (FileLen > 1)
                         {
